@@ -40,12 +40,10 @@ namespace QuaroDex
                 // If portNumber is missing or not an integer, TryParse sets configValue to 0, not
                 // 1000, so the listener asks for port 0.
                 int.TryParse(ConfigurationManager.AppSettings["portNumber"], out configValue);
-                // Binding to IPAddress.Loopback means only processes on this machine can connect.
-                this.webSocketServer = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, configValue), options);
-                var rfc6455Factory = new WebSocketFactoryRfc6455(this.webSocketServer);
+                var rfc6455Factory = new WebSocketFactoryRfc6455();
                 // The RFC 6455 factory must be registered before Start, or no handshake can be
                 // negotiated.
-                this.webSocketServer.Standards.RegisterStandard(rfc6455Factory);
+                options.Standards.Add(rfc6455Factory);
                 var useSecureServer = false;
                 // A missing or unparsable secureServer setting leaves this false, so the plain
                 // connection is used.
@@ -68,10 +66,12 @@ namespace QuaroDex
                     }
 
                     store.Close();
-                    this.webSocketServer.ConnectionExtensions.RegisterExtension(new WebSocketSecureConnectionExtension(cert));
+                    options.ConnectionExtensions.Add(new WebSocketSecureConnectionExtension(cert));
                 }
 
-                this.webSocketServer.Start();
+                // Binding to IPAddress.Loopback means only processes on this machine can connect.
+                this.webSocketServer = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, configValue), options);
+                this.webSocketServer.StartAsync().GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -100,7 +100,7 @@ namespace QuaroDex
 
                 try
                 {
-                    this.client.WriteString(message);
+                    this.client.WriteStringAsync(message).GetAwaiter().GetResult();
                 }
                 catch (Exception exception)
                 {
@@ -122,7 +122,8 @@ namespace QuaroDex
             // exception.
             CancellationToken cancellation = new CancellationToken();
 
-            while (true)
+            // Dispose clears the listener, which ends the loop.
+            while (this.webSocketServer != null)
             {
                 try
                 {
@@ -187,7 +188,7 @@ namespace QuaroDex
         {
             try
             {
-                this.webSocketServer.Stop();
+                this.webSocketServer.StopAsync().GetAwaiter().GetResult();
                 this.webSocketServer.Dispose();
                 // Cleared so the listener is not reused; a second Dispose then fails and is
                 // logged.
