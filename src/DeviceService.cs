@@ -53,14 +53,18 @@ namespace QuaroDex
                 // The initial scan raises no attach events. Clients learn of these devices only
                 // through GetConnectedDevices.
                 var details = deviceScanner.AttachedFenlarioHidDevices.Where(ContainsValidPid);
-                foreach (var deviceInfo in details)
+                lock (eventLockObject)
                 {
-                    // A serial already in the dictionary makes Add throw, which lands in the catch
-                    // below.
-                    connectedUsbDevices.Add(deviceInfo.SerialNumber, new TelephonyDevice(new UsbHidDevice.UsbHidDevice(deviceInfo)));
-                    Logger.Write($"Attached Device :{deviceInfo.Name} : serie no. {deviceInfo.SerialNumber}");
+                    foreach (var deviceInfo in details)
+                    {
+                        // A serial that the add callback tracks already is skipped.
+                        if (connectedUsbDevices.ContainsKey(deviceInfo.SerialNumber)) continue;
 
-                    connectedUsbDevices[deviceInfo.SerialNumber].ButtonInput += DeviceService_ButtonInput;
+                        connectedUsbDevices.Add(deviceInfo.SerialNumber, new TelephonyDevice(new UsbHidDevice.UsbHidDevice(deviceInfo)));
+                        Logger.Write($"Attached Device :{deviceInfo.Name} : serie no. {deviceInfo.SerialNumber}");
+
+                        connectedUsbDevices[deviceInfo.SerialNumber].ButtonInput += DeviceService_ButtonInput;
+                    }
                 }
             }
             catch (Exception exception)
@@ -158,9 +162,12 @@ namespace QuaroDex
         {
             try
             {
-                foreach (var keyValuePair in connectedUsbDevices )
+                lock (eventLockObject)
                 {
-                    keyValuePair.Value.Dispose();
+                    foreach (var keyValuePair in connectedUsbDevices )
+                    {
+                        keyValuePair.Value.Dispose();
+                    }
                 }
                 ((IDisposable)deviceScanner).Dispose();
                 deviceScanner = null;

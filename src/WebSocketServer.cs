@@ -37,9 +37,10 @@ namespace QuaroDex
             {
                 var options = new WebSocketListenerOptions() { NegotiationQueueCapacity = 128, ParallelNegotiations = 16 };
                 int configValue = 1000;
-                // If portNumber is missing or not an integer, TryParse sets configValue to 0, not
-                // 1000, so the listener asks for port 0.
-                int.TryParse(ConfigurationManager.AppSettings["portNumber"], out configValue);
+                int parsedPort;
+                // If portNumber is missing or not an integer, the listener keeps port 1000.
+                if (int.TryParse(ConfigurationManager.AppSettings["portNumber"], out parsedPort))
+                    configValue = parsedPort;
                 var rfc6455Factory = new WebSocketFactoryRfc6455();
                 // The RFC 6455 factory must be registered before Start, or no handshake can be
                 // negotiated.
@@ -76,9 +77,10 @@ namespace QuaroDex
             catch (Exception exception)
             {
                 // Start-up failures are logged and handed to the caller's critical action rather
-                // than thrown out of the constructor.
+                // than thrown out of the constructor, and no accept loop is started.
                 Logger.Write(new LogEntry { Message = exception.Message, Severity = TraceEventType.Critical });
                 this.criticalAction.Invoke(exception);
+                return;
             }
 
             // Not awaited: the accept loop runs on its own, so the constructor returns at its
@@ -141,9 +143,11 @@ namespace QuaroDex
                     Logger.Write($"New client connected: {this.client.RemoteEndpoint.ToString()}");
                     while (true)
                     {
-                        // Any read failure, including a closed connection, leaves the inner loop
+                        // A closed connection (null) or any read failure leaves the inner loop
                         // and returns to accepting.
                         string message = await this.client.ReadStringAsync(cancellation);
+                        if (message == null)
+                            break;
                         this.ReceiveString(message);
                     }
                 }
@@ -152,6 +156,7 @@ namespace QuaroDex
                     Logger.Write(new LogEntry { Message = $"ClientConnectAndReadStrings: Got an exception while waiting for messages: {exception.Message}", Severity = TraceEventType.Error });
                 }
 
+                this.client?.Dispose();
                 cancellation = new CancellationToken();
             }
         }
@@ -193,6 +198,7 @@ namespace QuaroDex
                 // Cleared so the listener is not reused; a second Dispose then fails and is
                 // logged.
                 this.webSocketServer = null;
+                this.client?.Dispose();
             }
             catch (Exception exception)
             {

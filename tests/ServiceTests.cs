@@ -95,7 +95,7 @@ namespace QuaroDex.Tests
             File.WriteAllText(Path.Combine(usb, serialNumber), header + "\n");
         }
 
-        private static async Task<ClientWebSocket> Connect()
+        internal static async Task<ClientWebSocket> Connect()
         {
             var client = new ClientWebSocket();
             await client.ConnectAsync(new Uri($"ws://127.0.0.1:{ConfigurationManager.AppSettings["portNumber"]}/"), CancellationToken.None);
