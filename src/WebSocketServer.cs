@@ -36,15 +36,14 @@ namespace QuaroDex
             try
             {
                 var options = new WebSocketListenerOptions() { NegotiationQueueCapacity = 128, ParallelNegotiations = 16 };
-                int configValue = 1000;
+                int portNumber = 1000;
                 int parsedPort;
                 // If portNumber is missing or not an integer, the listener keeps port 1000.
                 if (int.TryParse(ConfigurationManager.AppSettings["portNumber"], out parsedPort))
-                    configValue = parsedPort;
-                var rfc6455Factory = new WebSocketFactoryRfc6455();
+                    portNumber = parsedPort;
                 // The RFC 6455 factory must be registered before Start, or no handshake can be
                 // negotiated.
-                options.Standards.Add(rfc6455Factory);
+                options.Standards.Add(new WebSocketFactoryRfc6455());
                 var useSecureServer = false;
                 // A missing or unparsable secureServer setting leaves this false, so the plain
                 // connection is used.
@@ -71,7 +70,7 @@ namespace QuaroDex
                 }
 
                 // Binding to IPAddress.Loopback means only processes on this machine can connect.
-                this.webSocketServer = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, configValue), options);
+                this.webSocketServer = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, portNumber), options);
                 this.webSocketServer.StartAsync().GetAwaiter().GetResult();
             }
             catch (Exception exception)
