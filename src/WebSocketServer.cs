@@ -20,7 +20,7 @@ namespace QuaroDex
     {
         public event EventHandler<StringReceivedEventArgs> StringReceived;
 
-        private WebSocketListener webSocketServer;
+        private WebSocketListener webSocketListener;
 
         private WebSocket client;
 
@@ -70,8 +70,8 @@ namespace QuaroDex
                 }
 
                 // Binding to IPAddress.Loopback means only processes on this machine can connect.
-                this.webSocketServer = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, portNumber), options);
-                this.webSocketServer.StartAsync().GetAwaiter().GetResult();
+                this.webSocketListener = new WebSocketListener(new IPEndPoint(IPAddress.Loopback, portNumber), options);
+                this.webSocketListener.StartAsync().GetAwaiter().GetResult();
             }
             catch (Exception exception)
             {
@@ -124,11 +124,11 @@ namespace QuaroDex
             CancellationToken cancellation = new CancellationToken();
 
             // Dispose clears the listener, which ends the loop.
-            while (this.webSocketServer != null)
+            while (this.webSocketListener != null)
             {
                 try
                 {
-                    this.client = await this.webSocketServer.AcceptWebSocketAsync(cancellation);
+                    this.client = await this.webSocketListener.AcceptWebSocketAsync(cancellation);
                 }
                 catch (Exception exception)
                 {
@@ -192,11 +192,11 @@ namespace QuaroDex
         {
             try
             {
-                this.webSocketServer.StopAsync().GetAwaiter().GetResult();
-                this.webSocketServer.Dispose();
+                this.webSocketListener.StopAsync().GetAwaiter().GetResult();
+                this.webSocketListener.Dispose();
                 // Cleared so the listener is not reused; a second Dispose then fails and is
                 // logged.
-                this.webSocketServer = null;
+                this.webSocketListener = null;
                 this.client?.Dispose();
             }
             catch (Exception exception)
