@@ -24,7 +24,7 @@ namespace QuaroDex
         /// Only devices with one of these product IDs are tracked; others are ignored on initial
         /// scan, add and remove.
         /// </summary>
-        private readonly List<int> validPiDs = new List<int>
+        private readonly List<int> validPids = new List<int>
         {
             0x2301,
             0x2302,
@@ -152,7 +152,7 @@ namespace QuaroDex
 
         private bool ContainsValidPid(UsbHidDeviceInfo deviceInfo)
         {
-            return validPiDs.Contains(deviceInfo.ProductId);
+            return validPids.Contains(deviceInfo.ProductId);
         }
 
         /// <summary>
